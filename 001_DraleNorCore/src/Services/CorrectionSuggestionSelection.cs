@@ -59,7 +59,7 @@ namespace DraleNor.Core.Services
             // Every suggestion shares the first one's mode; Tab (virtual key 9) acts only for
             // prediction and completion lists.
             bool navigationMode = _suggestions[0].Mode is
-                SuggestionMode.NextWordPrediction or SuggestionMode.WordCompletion;
+                SuggestionMode.NextWordPrediction or SuggestionMode.Completion;
             if (navigationMode && virtualKey == 9)
             {
                 // A first Tab enters selection on the top item; the caller is told Accepted either
