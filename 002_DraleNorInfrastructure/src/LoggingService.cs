@@ -1,5 +1,4 @@
 using DraleNor.Core.Abstractions;
-using DraleNor.Core.Diagnostics;
 
 namespace DraleNor.Infrastructure;
 

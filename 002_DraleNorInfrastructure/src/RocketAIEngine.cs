@@ -23,6 +23,7 @@ public sealed class RocketAIEnginePackageStore
     private static readonly string[] OptionalContextResources = ["arabic.context", "english.context"];
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     public const string ManifestFileName = "rocket-ai-engine.json";
+    public const long MaximumPackageBytes = 256L * 1024 * 1024;
     private readonly StoragePaths _paths;
     private readonly ILoggingService _log;
     private readonly string _builtInDirectory;
@@ -170,6 +171,20 @@ public sealed class RocketAIEnginePackageStore
         }
         finally { TryDeleteDirectory(staging); }
     }
+
+    /// <summary>
+    /// Writes a downloaded package, checked against its published size and SHA-256.
+    /// </summary>
+    public Task WriteVerifiedPackageAsync(Stream source, Stream destination, long expectedSize, string sha256, CancellationToken cancellationToken = default) =>
+        ApplicationUpdateService.WriteVerifiedAsync(source, destination, expectedSize, sha256, cancellationToken);
+
+    /// <summary>
+    /// The active engine as release metadata: its version, offered as nothing newer.
+    /// </summary>
+    public Task<RocketAIEngineReleaseMetadata?> GetActiveMetadataAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult<RocketAIEngineReleaseMetadata?>(Active.Manifest is not { } manifest ? null : new(
+            Active.Version, Active.Version, false, string.Empty, string.Empty,
+            manifest.MinimumAppVersion, manifest.MaximumAppVersion, manifest.PackageFormatVersion, null));
 
     private bool TryValidateDirectory(string directory, bool builtIn, out RocketAIEngineDescriptor? descriptor, out string? error)
     {

@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraleNor.Core.Abstractions;
@@ -75,12 +77,13 @@ public sealed class RocketAIEngineUpdateService
             return new(false, "AI 精修深度内核仅对 Pro/高级授权开放。", null, null);
         }
 
-        var license = await _license.GetActiveLicenseAsync(cancellationToken);
-        if (license is null)
+        if (!_license.TryGetCredentials(out var license) || license is null)
         {
             return new(false, "请先连接 DraleNor License Server。", null, null);
         }
-        var deviceId = await _license.GetDeviceFingerprintAsync(cancellationToken);
+        var deviceId = license.DeviceId;
+        // The backend knows the activation token by its SHA-256.
+        string? tokenHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(license.ActivationToken)));
 
         var metadataRequest = new HttpRequestMessage(HttpMethod.Post, MetadataEndpoint)
         {
@@ -91,19 +94,19 @@ public sealed class RocketAIEngineUpdateService
                 Product = "dralenor",
                 DeviceId = deviceId,
                 CurrentAppVersion = DraleNorVersion.Current,
-                CurrentEngineVersion = RocketAIEngineDescriptor.CurrentVersion,
-                PackageFormatVersion = RocketAIEngineDescriptor.PackageFormatVersion
+                CurrentEngineVersion = _packages.Active.Version,
+                PackageFormatVersion = RocketAIEnginePackageStore.SupportedPackageFormatVersion
             })
         };
         // The ticket and token hash headers are added only when both are present; otherwise the
         // request goes out without either. The hash is trimmed and lowercased before sending.
         if (await _license.TryGetSignedAccessTicketAsync(cancellationToken) is { } ticket &&
-            license.TokenHash is not null)
+            tokenHash is not null)
         {
             metadataRequest.Headers.TryAddWithoutValidation("X-DraleNor-Access-Ticket", ticket);
             metadataRequest.Headers.TryAddWithoutValidation(
                 "X-License-Token-Hash",
-                license.TokenHash.Trim().ToLowerInvariant());
+                tokenHash.Trim().ToLowerInvariant());
         }
         using var response = await _client.SendAsync(
             metadataRequest,
@@ -159,7 +162,7 @@ public sealed class RocketAIEngineUpdateService
             return new(false, "AI 新内核版本号格式无效。", null, DateTimeOffset.UtcNow);
         }
 
-        if (metadata.PackageFormatVersion != RocketAIEngineDescriptor.PackageFormatVersion)
+        if (metadata.PackageFormatVersion != RocketAIEnginePackageStore.SupportedPackageFormatVersion)
         {
             return new(false, "AI 新内核包格式不受当前 DraleNor 支持。", null, DateTimeOffset.UtcNow);
         }
@@ -192,10 +195,10 @@ public sealed class RocketAIEngineUpdateService
         var updateAvailable =
             ApplicationUpdateService.TrySemanticVersion(latestVersion, out var latest) &&
             (!ApplicationUpdateService.TrySemanticVersion(
-                RocketAIEngineDescriptor.CurrentVersion,
+                _packages.Active.Version,
                 out var current) || latest > current);
         var requestedMetadata = new RocketAIEngineReleaseMetadata(
-            RocketAIEngineDescriptor.CurrentVersion,
+            _packages.Active.Version,
             latestVersion,
             updateAvailable,
             downloadUrl,
@@ -225,9 +228,6 @@ public sealed class RocketAIEngineUpdateService
             $"dralenor-rocket-ai-{Guid.NewGuid():N}.dralenorai");
         Directory.CreateDirectory(Path.GetDirectoryName(temporaryFile)!);
 
-        AI.AIExecutionProvider selectedExecutionProvider;
-        string inferenceDeviceName;
-        long inferenceFreeMemoryBytes;
         try
         {
             using var packageRequest = new HttpRequestMessage(
@@ -235,14 +235,14 @@ public sealed class RocketAIEngineUpdateService
                 packageUri);
             // A ticket is requested again for the download instead of reusing the metadata ticket.
             if (await _license.TryGetSignedAccessTicketAsync(cancellationToken) is { } packageTicket &&
-                license.TokenHash is not null)
+                tokenHash is not null)
             {
                 packageRequest.Headers.TryAddWithoutValidation(
                     "X-DraleNor-Access-Ticket",
                     packageTicket);
                 packageRequest.Headers.TryAddWithoutValidation(
                     "X-License-Token-Hash",
-                    license.TokenHash.Trim().ToLowerInvariant());
+                    tokenHash.Trim().ToLowerInvariant());
             }
             // ResponseHeadersRead streams the body into the verified writer instead of buffering
             // the whole package in memory.
@@ -268,13 +268,6 @@ public sealed class RocketAIEngineUpdateService
                     sha256,
                     cancellationToken);
             }
-
-            // The hardware snapshot is taken after the download, and its provider, device name and
-            // free memory feed the package validation.
-            var currentHardware = await _license.GetHardwareRequestAsync(cancellationToken);
-            selectedExecutionProvider = currentHardware.ExecutionProvider;
-            inferenceDeviceName = currentHardware.InferenceDeviceName;
-            inferenceFreeMemoryBytes = currentHardware.InferenceDedicatedMemoryAvailableBytes;
         }
         catch
         {
@@ -285,18 +278,10 @@ public sealed class RocketAIEngineUpdateService
             throw;
         }
 
-        // Validation runs on a worker thread so that the file inspection does not block the
-        // caller.
-        var validation = await Task.Run(
-            () => RocketAIEnginePackageStore.ValidateEngineInfo(
-                temporaryFile,
-                selectedExecutionProvider,
-                inferenceDeviceName,
-                inferenceFreeMemoryBytes),
-            cancellationToken);
-        // A package that fails device validation is removed, and the failure is returned with the
-        // requested metadata. The current engine stays active.
-        if (validation is not { Success: true, Descriptor: { } descriptor })
+        // The package is validated against the offered version. One that fails is removed, and the
+        // failure is returned with the requested metadata. The current engine stays active.
+        var validation = await _packages.ValidatePackageAsync(temporaryFile, latestVersion, cancellationToken);
+        if (!validation.IsValid)
         {
             if (File.Exists(temporaryFile))
             {
@@ -304,19 +289,22 @@ public sealed class RocketAIEngineUpdateService
             }
             return new(
                 false,
-                $"新内核 {requestedMetadata.LatestVersion} 不能在当前设备上使用（{validation.Message}）。现有内核未改变。",
+                $"新内核 {requestedMetadata.LatestVersion} 不能在当前设备上使用（{validation.Error}）。现有内核未改变。",
                 requestedMetadata,
                 DateTimeOffset.UtcNow);
         }
 
-        // Activation is reached only after the size and hash-checked write and the device
-        // validation have both succeeded on the temporary file.
-        await _packages.ActivatePreparedEngineAsync(
-            temporaryFile,
-            requestedMetadata,
-            descriptor,
-            cancellationToken);
-        _log.Log(LogCategory.Security, "AI engine package activation requested.");
+        // Activation is reached only after the size and hash-checked write and the package
+        // validation have both succeeded on the temporary file, which is removed afterwards.
+        try
+        {
+            await _packages.ActivateAsync(temporaryFile, latestVersion, cancellationToken);
+        }
+        finally
+        {
+            File.Delete(temporaryFile);
+        }
+        _log.Info("AI engine package activation requested.");
         return new(
             true,
             $"AI 精修深度内核已校验指纹、绑定到本机并激活 {requestedMetadata.LatestVersion}。",

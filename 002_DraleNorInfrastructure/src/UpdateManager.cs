@@ -64,9 +64,9 @@ public sealed class UpdateManager
         _paths = paths;
         _updateLog = updateLog;
         // Falls back to an empty document when the file is absent, which leaves every component
-        // unthrottled and NotChecked.
+        // unthrottled and Unknown.
         _persisted = JsonFileStore.Read(paths.UpdateState, new UpdateStateDocument());
-        // The engine status always starts NotChecked, while the application status is derived from
+        // The engine status always starts Unknown, while the application status is derived from
         // the saved result; latest versions fall back to the running version so the UI never shows
         // a null.
         Snapshot = new UpdateSnapshot(
@@ -79,7 +79,7 @@ public sealed class UpdateManager
                 _persisted.LastApplicationSuccess,
                 _persisted.ReleaseNotes),
             new UpdateComponentSnapshot(
-                UpdateStatus.NotChecked,
+                UpdateStatus.Unknown,
                 activeEngineVersion,
                 _persisted.LatestRocketAIEngineVersion ?? activeEngineVersion,
                 0,
@@ -116,7 +116,7 @@ public sealed class UpdateManager
             RocketAIEngineUpdateResult result = await _rocketAI.CheckAndApplyAsync(cancellationToken);
             if (!result.Succeeded)
             {
-                SetRocketAI(Snapshot.RocketAIEngine with { Status = UpdateStatus.Error });
+                SetRocketAI(Snapshot.RocketAIEngine with { Status = UpdateStatus.UnableToCheck });
                 await PersistAsync(cancellationToken);
                 return;
             }
@@ -126,7 +126,7 @@ public sealed class UpdateManager
             _persisted.LastRocketAIEngineSuccess = result.CheckedAt;
             _persisted.LatestRocketAIEngineVersion = result.Metadata.LatestVersion;
             SetRocketAI(new UpdateComponentSnapshot(
-                UpdateStatus.Current,
+                UpdateStatus.UpToDate,
                 result.Metadata.CurrentVersion,
                 result.Metadata.LatestVersion,
                 0,
@@ -180,7 +180,7 @@ public sealed class UpdateManager
             if (!result.Succeeded)
             {
                 attempt?.Fail("application update check", result.Message);
-                SetApplication(Snapshot.Application with { Status = UpdateStatus.Error });
+                SetApplication(Snapshot.Application with { Status = UpdateStatus.UnableToCheck });
                 await PersistAsync(cancellationToken);
                 return;
             }
@@ -189,7 +189,7 @@ public sealed class UpdateManager
             _persisted.LatestApplicationVersion = result.Metadata.LatestVersion;
             _persisted.ReleaseNotes = result.Metadata.ReleaseNotes;
             SetApplication(new UpdateComponentSnapshot(
-                result.Metadata.UpdateAvailable ? UpdateStatus.UpdateAvailable : UpdateStatus.Current,
+                result.Metadata.UpdateAvailable ? UpdateStatus.UpdateAvailable : UpdateStatus.UpToDate,
                 result.Metadata.CurrentVersion,
                 result.Metadata.LatestVersion,
                 0,
@@ -223,8 +223,8 @@ public sealed class UpdateManager
             {
                 attempt?.Fail("application download/validation/installer launch", result.Message);
                 // A success leaves the last reported progress status in place; only failure forces
-                // Failed.
-                SetApplication(Snapshot.Application with { Status = UpdateStatus.Failed });
+                // UpdateFailed.
+                SetApplication(Snapshot.Application with { Status = UpdateStatus.UpdateFailed });
             }
             else
             {
@@ -269,15 +269,15 @@ public sealed class UpdateManager
 
     private static UpdateStatus PersistedApplicationStatus(UpdateStateDocument state)
     {
-        // Any unparseable version or missing success yields NotChecked rather than guessing.
+        // Any unparseable version or missing success yields Unknown rather than guessing.
         if (state.LastApplicationSuccess is null
             || !ApplicationUpdateService.TrySemanticVersion(DraleNorVersion.Current, out Version? current)
             || !ApplicationUpdateService.TrySemanticVersion(state.LatestApplicationVersion, out Version? latest))
         {
-            return UpdateStatus.NotChecked;
+            return UpdateStatus.Unknown;
         }
         // For example, 1.4.0 running with 1.5.0 saved gives UpdateAvailable; equal or older saved
-        // versions give Current.
-        return latest > current ? UpdateStatus.UpdateAvailable : UpdateStatus.Current;
+        // versions give UpToDate.
+        return latest > current ? UpdateStatus.UpdateAvailable : UpdateStatus.UpToDate;
     }
 }
