@@ -1,0 +1,36 @@
+using System.Diagnostics;
+using System.Text;
+using DraleNor.Core.Abstractions;
+using static DraleNor.Windows.NativeMethods;
+
+namespace DraleNor.Windows;
+
+/// <summary>
+/// The foreground window, its focused control, its title and its process name with ".exe".
+/// </summary>
+public sealed class ForegroundApplicationService : IForegroundApplicationService
+{
+    public nint GetWindowHandle() => GetForegroundWindow();
+
+    public nint GetFocusedControlHandle() => FocusedControl();
+
+    public string GetProcessName()
+    {
+        GetWindowThreadProcessId(GetForegroundWindow(), out var processId);
+        try
+        {
+            using var process = Process.GetProcessById((int)processId);
+            return process.ProcessName + ".exe";
+        }
+        catch (ArgumentException)
+        {
+            return string.Empty;
+        }
+    }
+
+    public string GetApplicationTitle()
+    {
+        var title = new StringBuilder(512);
+        return GetWindowText(GetForegroundWindow(), title, title.Capacity) > 0 ? title.ToString() : string.Empty;
+    }
+}
