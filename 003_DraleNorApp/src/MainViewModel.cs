@@ -263,7 +263,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         LicenseStatus.ValidationRequired => "يتطلب التحقق",
         LicenseStatus.Validating => "جارٍ التحقق",
         LicenseStatus.Activated => "مفعّل",
-        LicenseStatus.OfflineAllowed => "دون اتصال / غير متاح مؤقتًا",
+        LicenseStatus.Offline => "دون اتصال / غير متاح مؤقتًا",
         LicenseStatus.Expired => "منتهي",
         LicenseStatus.Disabled => "معطّل",
         LicenseStatus.Revoked => "ملغى",
@@ -284,7 +284,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 LicenseStatus.Trial when _license.TrialDaysRemaining > 0 => "FooterLicenseTrialRemaining",
                 LicenseStatus.Trial => "FooterLicenseTrial",
                 LicenseStatus.Activated => "FooterLicenseActivated",
-                LicenseStatus.OfflineAllowed => "FooterLicenseOffline",
+                LicenseStatus.Offline => "FooterLicenseOffline",
                 LicenseStatus.Expired => "FooterLicenseExpired",
                 LicenseStatus.Revoked => "FooterLicenseRevoked",
                 LicenseStatus.Disabled => "FooterLicenseDisabled",
@@ -754,7 +754,7 @@ private void NotifyLicenseStateChanged()
             UpdateStatus.ReadyToInstall => "UpdateStatusReadyToInstall",
             UpdateStatus.Installing => "UpdateStatusInstalling",
             UpdateStatus.UnableToCheck => "UpdateStatusUnableToCheck",
-            UpdateStatus.Failed => "UpdateStatusFailed",
+            UpdateStatus.UpdateFailed => "UpdateStatusFailed",
             _ => "UpdateStatusNotChecked"
         };
 
