@@ -28,6 +28,17 @@ public sealed class ForegroundApplicationService : IForegroundApplicationService
         }
     }
 
+    /// <summary>
+    /// The screen position, in pixels, of the bottom of the foreground thread's caret, if it has one.
+    /// </summary>
+    public (int X, int Y)? GetCaretScreenPosition()
+    {
+        var info = new GuiThreadInfo { Size = System.Runtime.InteropServices.Marshal.SizeOf<GuiThreadInfo>() };
+        if (!GetGUIThreadInfo(GetWindowThreadProcessId(GetForegroundWindow(), out _), ref info) || info.Caret == 0) return null;
+        var point = new Point { X = info.CaretLeft, Y = info.CaretBottom };
+        return ClientToScreen(info.Caret, ref point) ? (point.X, point.Y) : null;
+    }
+
     public string GetApplicationTitle()
     {
         var title = new StringBuilder(512);

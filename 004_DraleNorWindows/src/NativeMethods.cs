@@ -133,6 +133,16 @@ internal static class NativeMethods
     [DllImport("user32.dll")]
     public static extern bool MessageBeep(uint type);
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Point
+    {
+        public int X;
+        public int Y;
+    }
+
+    [DllImport("user32.dll")]
+    public static extern bool ClientToScreen(nint window, ref Point point);
+
     /// <summary>
     /// The focused control of the foreground window's thread, or the window itself.
     /// </summary>

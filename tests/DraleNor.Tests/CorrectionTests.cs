@@ -132,6 +132,39 @@ public sealed class CorrectionTests : IDisposable
         Assert.Equal("Running", _statuses[^1]);
     }
 
+    /// <summary>
+    /// Records what the pipeline hands the suggestions popup.
+    /// </summary>
+    private sealed class RecordedSuggestions : DraleNor.Core.Abstractions.ICorrectionSuggestionService
+    {
+        public List<string> Calls { get; } = [];
+        public void ObserveCurrentToken() => Calls.Add("observe");
+        public void CompleteCurrentToken(string word, string separator) => Calls.Add($"complete {word}|{separator}");
+        public void CompletePendingAcceptedToken(string separator) => Calls.Add($"accepted|{separator}");
+        public void ShowNextWordPredictions(PredictionLanguage language) => Calls.Add($"predict {language}");
+        public void Dismiss() => Calls.Add("dismiss");
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void ThePipelineTellsTheSuggestionsWhenToLookAndWhenAWordEnds()
+    {
+        var suggestions = new RecordedSuggestions();
+        using var correction = new AutoCorrectionService(_settings, _engine, _desktop, new PhysicalLayoutCandidateResolver(_desktop),
+            _desktop, _desktop, _exclusions, _desktop, _desktop, _desktop, new LoggingService(_folder.Paths, _settings), suggestions, _desktop.Post);
+        _desktop.Handler = correction.Handle;
+        _desktop.Type("hgsghl ");
+        Assert.Equal(["dismiss", .. Enumerable.Repeat("observe", 6), "complete السلام| ", "predict Arabic"], suggestions.Calls);
+
+        // Text DraleNor typed into the word (an accepted completion) makes the next separator end it.
+        suggestions.Calls.Clear();
+        _desktop.ActiveLayout = Desktop.English;
+        _desktop.Type("wor");
+        correction.Handle(new HookEvent(HookEventKind.KeyDown, 'L', 0, false, false, false, true, 0, Desktop.English));
+        _desktop.Type(" ");
+        Assert.Equal(["observe", "observe", "observe", "accepted| ", "predict English"], suggestions.Calls);
+    }
+
     [Fact]
     public void TheLayoutFollowsTheTextAroundTheCaretInANewField()
     {
