@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using DraleNor.Core.Abstractions;
 using DraleNor.Core.Security;
+using Microsoft.Win32;
 
 namespace DraleNor.Infrastructure;
 
@@ -20,6 +21,7 @@ public sealed class LicenseSessionService
     private const string ValidateEndpoint = "api/v1/dralenor/license/validate";
     private const string DeactivateEndpoint = "api/v1/dralenor/license/deactivate";
     private const string TicketEndpoint = "api/v1/dralenor/license/ticket";
+    private const string TrialRegistryKey = @"Software\DraleNor";
     private static readonly TimeSpan ValidationInterval = TimeSpan.FromDays(1);
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
@@ -33,17 +35,19 @@ public sealed class LicenseSessionService
         _paths = paths;
         _client = client;
         _log = log;
-        if (File.Exists(paths.License))
-        {
-            // An unreadable file keeps no trial start, so the trial counts as ended rather than
-            // starting again.
-            _state = JsonFileStore.Read(paths.License, new LicenseDocument());
-        }
-        else
-        {
-            _state = new LicenseDocument { TrialStartedAt = DateTimeOffset.UtcNow };
-            JsonFileStore.WriteAsync(paths.License, _state).GetAwaiter().GetResult();
-        }
+        var now = DateTimeOffset.UtcNow;
+        var recorded = RecordedTrialStart();
+        // An unreadable file keeps no trial start, so the trial counts as ended rather than
+        // starting again; on Windows a removed file does not restart it either, as the earlier
+        // start recorded for the user counts.
+        _state = File.Exists(paths.License)
+            ? JsonFileStore.Read(paths.License, new LicenseDocument())
+            : new LicenseDocument { TrialStartedAt = recorded ?? now };
+        if (recorded < _state.TrialStartedAt) _state.TrialStartedAt = recorded;
+        if (recorded is null && _state.TrialStartedAt is { } start) RecordTrialStart(start);
+        // The latest time seen keeps a clock set back from reopening the trial.
+        _state.LastSeenAt = _state.LastSeenAt > now ? _state.LastSeenAt : now;
+        JsonFileStore.WriteAsync(paths.License, _state).GetAwaiter().GetResult();
         Status = HasStoredLicense ? LicenseStatus.Activated : TrialOrNotActivated();
     }
 
@@ -66,7 +70,7 @@ public sealed class LicenseSessionService
     {
         get
         {
-            var now = DateTimeOffset.UtcNow;
+            var now = _state.LastSeenAt > DateTimeOffset.UtcNow ? _state.LastSeenAt.Value : DateTimeOffset.UtcNow;
             if (_state.TrialStartedAt is not { } start || start > now.AddMinutes(5)) return 0;
             return (int)Math.Clamp(Math.Ceiling((start.AddDays(TrialLengthDays) - now).TotalDays), 0, TrialLengthDays);
         }
@@ -284,6 +288,20 @@ public sealed class LicenseSessionService
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
+    private static DateTimeOffset? RecordedTrialStart()
+    {
+        if (!OperatingSystem.IsWindows()) return null;
+        using var key = Registry.CurrentUser.OpenSubKey(TrialRegistryKey);
+        return key?.GetValue("TrialStartedAt") is long ticks ? new DateTimeOffset(ticks, TimeSpan.Zero) : null;
+    }
+
+    private static void RecordTrialStart(DateTimeOffset start)
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        using var key = Registry.CurrentUser.CreateSubKey(TrialRegistryKey);
+        key.SetValue("TrialStartedAt", start.UtcTicks, RegistryValueKind.QWord);
+    }
+
     private static string DeviceId() => OperatingSystem.IsWindows() ? DeviceFingerprint.Create() : string.Empty;
 
     private static string Protect(string value) =>
@@ -295,6 +313,7 @@ public sealed class LicenseSessionService
     private sealed class LicenseDocument
     {
         public DateTimeOffset? TrialStartedAt { get; set; }
+        public DateTimeOffset? LastSeenAt { get; set; }
         public string? Email { get; set; }
         public string? ProtectedLicenseKey { get; set; }
         public string? ProtectedActivationToken { get; set; }

@@ -84,6 +84,12 @@ public sealed class BackendTests : IDisposable
         License();
         File.WriteAllText(_folder.Paths.License, """{"trialStartedAt":"2999-01-01T00:00:00+00:00"}""");
         Assert.Equal(0, License().TrialDaysRemaining);
+        // A clock set back behind the latest time seen does not reopen the trial.
+        var started = DateTimeOffset.UtcNow.AddDays(-10);
+        File.WriteAllText(_folder.Paths.License, JsonSerializer.Serialize(new { trialStartedAt = started, lastSeenAt = started.AddDays(20) }));
+        Assert.Equal(0, License().TrialDaysRemaining);
+        File.WriteAllText(_folder.Paths.License, JsonSerializer.Serialize(new { trialStartedAt = started }));
+        Assert.Equal(4, License().TrialDaysRemaining);
         File.WriteAllText(_folder.Paths.License, "not json");
         var unreadable = License();
         Assert.Equal(0, unreadable.TrialDaysRemaining);
