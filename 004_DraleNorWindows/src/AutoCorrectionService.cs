@@ -204,8 +204,8 @@ public sealed class AutoCorrectionService : IDisposable
     }
 
     /// <summary>
-    /// A change of window or focused control starts a new word and, with SmartCursorLanguage, reads
-    /// the language around the caret once.
+    /// A change of window or focused control starts a new word with no previous words and, with
+    /// SmartCursorLanguage, reads the language around the caret once.
     /// </summary>
     private void TrackFocus()
     {
@@ -217,7 +217,11 @@ public sealed class AutoCorrectionService : IDisposable
         _buffer.Clear();
         _pendingAccepted = false;
         _caretState.Invalidate();
-        _runAfterKey(() => _suggestions?.Dismiss());
+        _runAfterKey(() =>
+        {
+            _engine.ResetContext();
+            _suggestions?.Dismiss();
+        });
         if (_settings.Current.SmartCursorLanguage && _caretState.TryBeginEvaluation())
             _runAfterKey(FollowCaretLanguage);
     }

@@ -10,22 +10,30 @@ namespace DraleNor.Windows;
 /// </summary>
 public sealed class ForegroundApplicationService : IForegroundApplicationService
 {
+    private (nint Window, string Name) _last;
+
     public nint GetWindowHandle() => GetForegroundWindow();
 
     public nint GetFocusedControlHandle() => FocusedControl();
 
+    /// <summary>
+    /// Looked up once per foreground window, since the hook asks on every key.
+    /// </summary>
     public string GetProcessName()
     {
-        GetWindowThreadProcessId(GetForegroundWindow(), out var processId);
+        var window = GetForegroundWindow();
+        if (window == _last.Window) return _last.Name;
+        GetWindowThreadProcessId(window, out var processId);
         try
         {
             using var process = Process.GetProcessById((int)processId);
-            return process.ProcessName + ".exe";
+            _last = (window, process.ProcessName + ".exe");
         }
-        catch (ArgumentException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            return string.Empty;
+            _last = (window, string.Empty);
         }
+        return _last.Name;
     }
 
     /// <summary>
