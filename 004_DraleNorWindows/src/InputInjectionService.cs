@@ -30,8 +30,13 @@ public sealed class InputInjectionService : IInputInjectionService
     public void InjectPhysicalKeys(IReadOnlyList<PhysicalKeyStroke> strokes, string separator)
     {
         Send(strokes.SelectMany(stroke =>
-            (stroke.Shift ? Key(0x10, 0, false).Take(1) : []).Concat(Key((ushort)stroke.VirtualKey, (ushort)stroke.ScanCode, false))
-            .Concat(stroke.Shift ? Key(0x10, 0, false).Skip(1) : [])));
+        {
+            var key = Key((ushort)stroke.VirtualKey, (ushort)stroke.ScanCode, false);
+            if (!stroke.Shift) return key;
+            // Shift goes down before the key and up after it.
+            var shift = Key(0x10, 0, false).ToArray();
+            return key.Prepend(shift[0]).Append(shift[1]);
+        }));
         InjectText(string.Empty, separator);
     }
 
