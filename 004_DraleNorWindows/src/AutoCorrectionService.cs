@@ -43,6 +43,9 @@ public sealed class AutoCorrectionService : IDisposable
     private nint _focus = -1;
     private nint _keyLayout;
     private bool _pendingAccepted;
+    // The last completed word while it still stands before the caret as typed; read and written
+    // only by the work after each key, so it follows the keys' order.
+    private CompletedWord? _lastTyped;
 
     public AutoCorrectionService(
         ISettingsService settings,
@@ -145,12 +148,14 @@ public sealed class AutoCorrectionService : IDisposable
                 _buffer.MarkCurrentReplaced();
                 _pendingAccepted = true;
             }
+            _runAfterKey(() => _lastTyped = null);
             return false;
         }
 
         if (IsPaused || _exclusions.IsExcluded(_foreground.GetProcessName()) || _secureField.IsSecureFieldFocused())
         {
             _buffer.Clear();
+            _runAfterKey(() => _lastTyped = null);
             return keyEvent.Kind != HookEventKind.KeyDown;
         }
 
@@ -171,6 +176,8 @@ public sealed class AutoCorrectionService : IDisposable
             keyEvent.AltGr, keyEvent.Timestamp, keyEvent.KeyboardLayout);
         var text = _layouts.ConvertKey(stroke, keyEvent.KeyboardLayout);
         var completed = _buffer.Process(keyEvent, text);
+        if (completed is null && (!string.IsNullOrEmpty(text) || keyEvent.VirtualKey == 0x08 || WordSeparators.IsNavigationOrEditingKey(keyEvent.VirtualKey)))
+            _runAfterKey(() => _lastTyped = null);
         if (completed is not null)
         {
             _pendingAccepted = false;
@@ -219,6 +226,7 @@ public sealed class AutoCorrectionService : IDisposable
         _caretState.Invalidate();
         _runAfterKey(() =>
         {
+            _lastTyped = null;
             _engine.ResetContext();
             _suggestions?.Dismiss();
         });
@@ -253,6 +261,7 @@ public sealed class AutoCorrectionService : IDisposable
         }
         else
         {
+            _lastTyped = word;
             _engine.CommitWord(pair.Current.Text, pair.CurrentLanguage);
         }
 
@@ -261,16 +270,19 @@ public sealed class AutoCorrectionService : IDisposable
     }
 
     /// <summary>
-    /// Converts the word being typed, or else the last completed one, to the other layout.
+    /// Converts the word being typed, or else the last completed one while it still stands before
+    /// the caret as typed, to the other layout.
     /// </summary>
     private void ManualFix()
     {
         var current = _buffer.SnapshotCurrent();
-        if ((current ?? _buffer.LastCompleted) is not { } word) return;
         if (current is not null) _buffer.MarkCurrentReplaced();
-        var separator = current is null ? word.SeparatorText ?? string.Empty : string.Empty;
         _runAfterKey(() =>
         {
+            var word = current ?? _lastTyped;
+            _lastTyped = null;
+            if (word is null) return;
+            var separator = current is null ? word.SeparatorText ?? string.Empty : string.Empty;
             _suggestions?.Dismiss();
             Replace(_resolver.Resolve(word.Strokes, word.SourceLayout), separator, word.Strokes, automatic: false);
         });
@@ -315,6 +327,7 @@ public sealed class AutoCorrectionService : IDisposable
     {
         if (_undo.TakeIfRecent(TimeSpan.FromSeconds(_settings.Current.UndoSensitivitySeconds)) is not { } record) return;
         lock (_gate) if (ReferenceEquals(_standing, record)) _standing = null;
+        _lastTyped = null;
         _suggestions?.Dismiss();
         _injection.ReplaceText(record.CorrectedText, record.OriginalText, record.Separator);
         _layouts.SwitchForegroundLayout(record.OriginalLayout);

@@ -98,6 +98,34 @@ public sealed class CorrectionTests : IDisposable
         _desktop.Type("hgs");
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("الس", _desktop.Text);
+
+        // A word no longer just before the caret as typed is left alone.
+        _desktop.Text = "";
+        _desktop.ActiveLayout = Desktop.English;
+        _desktop.Type("hello lvpfh");
+        _desktop.Hotkey(HookEventKind.ManualFix);
+        _desktop.Hotkey(HookEventKind.ManualFix);
+        Assert.Equal("hello مرحبا", _desktop.Text);
+        _desktop.Text = "";
+        _desktop.ActiveLayout = Desktop.English;
+        _desktop.Type("ebem ");
+        _desktop.Hotkey(HookEventKind.ManualFix);
+        Assert.Equal("ثلاثة ", _desktop.Text);
+
+        _desktop.Text = "";
+        _desktop.ActiveLayout = Desktop.English;
+        _desktop.Type("slhx ");
+        _desktop.Hotkey(HookEventKind.ManualFix);
+        Assert.Equal("سماء ", _desktop.Text);
+        _desktop.Hotkey(HookEventKind.Undo);
+        Assert.Equal("slhx ", _desktop.Text);
+        _desktop.Text = "";
+        _desktop.ActiveLayout = Desktop.Arabic;
+        _desktop.Type("مشحفخح ");
+        _desktop.Hotkey(HookEventKind.ManualFix);
+        Assert.Equal("laptop ", _desktop.Text);
+        _desktop.Hotkey(HookEventKind.Undo);
+        Assert.Equal("مشحفخح ", _desktop.Text);
     }
 
     [Fact]
