@@ -8,7 +8,8 @@ namespace DraleNor.Infrastructure;
 /// What the prediction engine learns from the user: word usage and selections, the words that
 /// followed one or two previous words, correction feedback, manual words and removals. Kept in
 /// memory behind one lock (the keyboard thread and the UI call at once) and flushed as JSON to
-/// StoragePaths.PredictionLearning.
+/// StoragePaths.PredictionLearning. English words are kept in lower case, so typed case makes no
+/// second word.
 /// </summary>
 public sealed class PersistentUserPredictionLearningStore : IUserPredictionLearningStore
 {
@@ -77,7 +78,7 @@ public sealed class PersistentUserPredictionLearningStore : IUserPredictionLearn
 
     public IReadOnlyList<UserPredictionLearningEntry> GetCompletions(string prefix, PredictionLanguage language, int maxResults)
     {
-        var normalized = AnySoftKeyboardLexicon.Normalize(prefix, language);
+        var normalized = AnySoftKeyboardLexicon.Normalize(prefix, language).ToLowerInvariant();
         if (normalized.Length == 0 || maxResults <= 0) return [];
         lock (_gate)
             return _words.Where(pair => pair.Key.Language == language &&
@@ -291,17 +292,17 @@ public sealed class PersistentUserPredictionLearningStore : IUserPredictionLearn
     }
 
     private static WordKey Key(string word, PredictionLanguage language) =>
-        new(AnySoftKeyboardLexicon.Normalize(word, language), language);
+        new(AnySoftKeyboardLexicon.Normalize(word, language).ToLowerInvariant(), language);
 
     private static CorrectionKey CorrectionOf(string source, string target, PredictionLanguage language) =>
-        new(source.Trim(), AnySoftKeyboardLexicon.Normalize(target, language), language);
+        new(source.Trim(), AnySoftKeyboardLexicon.Normalize(target, language).ToLowerInvariant(), language);
 
     /// <summary>
     /// "last" for order 1 and "second-to-last last" for order 2.
     /// </summary>
     private static HashSet<string> Contexts(IReadOnlyList<string> previousWords, PredictionLanguage language)
     {
-        var words = previousWords.Select(word => AnySoftKeyboardLexicon.Normalize(word, language))
+        var words = previousWords.Select(word => AnySoftKeyboardLexicon.Normalize(word, language).ToLowerInvariant())
             .Where(word => IsValidWord(word, language)).TakeLast(2).ToArray();
         var contexts = new HashSet<string>(StringComparer.Ordinal);
         if (words.Length > 0) contexts.Add(words[^1]);

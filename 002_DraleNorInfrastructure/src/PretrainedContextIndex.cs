@@ -198,7 +198,8 @@ internal sealed class PretrainedContextIndex
     {
         if (word.Length == 0)
             return -1;
-        var hash = Hash(word);
+        // English words are looked up in lower case, as the lexicon holds them.
+        var hash = Hash(word.ToLowerInvariant());
         var low = 0;
         var high = _wordCount - 1;
         while (low <= high)

@@ -49,6 +49,10 @@ public sealed class EngineTests : IDisposable
         var spelling = _engine.GetSuggestions("wrold", PredictionLanguage.English, [], 5);
         Assert.Equal(SuggestionMode.Correction, spelling.Mode);
         Assert.Contains(spelling.Suggestions, suggestion => suggestion.Text == "world" && suggestion.EditKind == CorrectionEditKind.AdjacentTransposition);
+
+        // Typed capitals are kept.
+        Assert.Contains(_engine.GetSuggestions("Wor", PredictionLanguage.English, [], 5).Suggestions, suggestion => suggestion.Text == "World");
+        Assert.Equal("Family", _engine.GetSuggestions("Famly", PredictionLanguage.English, [], 5).Suggestions[0].Text);
     }
 
     [Fact]
