@@ -212,7 +212,8 @@ public sealed class AutoCorrectionService : IDisposable
 
     /// <summary>
     /// A change of window or focused control starts a new word with no previous words and, with
-    /// SmartCursorLanguage, reads the language around the caret once.
+    /// SmartCursorLanguage, reads the language around the caret once. The suggestions popup, which
+    /// sees the key first, closes its list and starts its new word itself.
     /// </summary>
     private void TrackFocus()
     {
@@ -228,7 +229,6 @@ public sealed class AutoCorrectionService : IDisposable
         {
             _lastTyped = null;
             _engine.ResetContext();
-            _suggestions?.Dismiss();
         });
         if (_settings.Current.SmartCursorLanguage && _caretState.TryBeginEvaluation())
             _runAfterKey(FollowCaretLanguage);

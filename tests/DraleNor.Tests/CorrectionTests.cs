@@ -182,7 +182,7 @@ public sealed class CorrectionTests : IDisposable
             _desktop, _desktop, _exclusions, _desktop, _desktop, _desktop, new LoggingService(_folder.Paths, _settings), suggestions, _desktop.Post);
         _desktop.Handler = correction.Handle;
         _desktop.Type("hgsghl ");
-        Assert.Equal(["dismiss", .. Enumerable.Repeat("observe", 6), "complete السلام| ", "predict Arabic"], suggestions.Calls);
+        Assert.Equal([.. Enumerable.Repeat("observe", 6), "complete السلام| ", "predict Arabic"], suggestions.Calls);
 
         // Text DraleNor typed into the word (an accepted completion) makes the next separator end it.
         suggestions.Calls.Clear();
