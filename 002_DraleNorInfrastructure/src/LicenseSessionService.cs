@@ -144,7 +144,8 @@ public sealed class LicenseSessionService
         try
         {
             var (accepted, status, body) = await PostAsync(ActivateEndpoint, new(licenseKey, email, Product, DeviceId(), string.Empty), cancellationToken);
-            if (!accepted) return Refused(status, body, previous);
+            // A refused key leaves the licence or trial already there as it was.
+            if (!accepted) return Refused(status, body, previous, keepStatus: true);
 
             _state.Email = email;
             _state.ProtectedLicenseKey = Protect(licenseKey);
@@ -165,14 +166,16 @@ public sealed class LicenseSessionService
     }
 
     /// <summary>
-    /// Unforced, a validation within the last day answers from the stored result. A network failure
-    /// after an earlier successful validation keeps the licence usable offline.
+    /// Unforced, a validation within the last day answers from the stored result; one dated in the
+    /// future counts as none. A network failure after an earlier successful validation keeps the
+    /// licence usable offline.
     /// </summary>
     public async Task<LicenseOperationResult> ValidateAsync(bool force, CancellationToken cancellationToken = default)
     {
         if (StoredCredentials() is not { } credentials)
             return new(false, BackendErrors.Message(HttpStatusCode.BadRequest, "license_not_activated", string.Empty));
-        if (!force && IsActivated && DateTimeOffset.UtcNow - _state.LastSuccessfulValidation < ValidationInterval)
+        if (!force && IsActivated && DateTimeOffset.UtcNow - _state.LastSuccessfulValidation is { } age &&
+            age >= TimeSpan.Zero && age < ValidationInterval)
             return new(true, "DraleNor license is valid.", UsedCache: true);
 
         var previous = Status;
@@ -262,11 +265,11 @@ public sealed class LicenseSessionService
         return (response.IsSuccessStatusCode && body.Success && body.Valid, response.StatusCode, body);
     }
 
-    private LicenseOperationResult Refused(HttpStatusCode status, LicenseResponse body, LicenseStatus unchanged)
+    private LicenseOperationResult Refused(HttpStatusCode status, LicenseResponse body, LicenseStatus unchanged, bool keepStatus = false)
     {
         var message = BackendErrors.Message(status, body.Code ?? string.Empty, body.Message ?? string.Empty);
         _log?.Info("Licensing request refused: " + (body.Code ?? ((int)status).ToString()));
-        SetStatus(body.Code switch
+        SetStatus(keepStatus ? unchanged : body.Code switch
         {
             "license_not_found" or "invalid_license" => LicenseStatus.Invalid,
             "license_not_activated" => LicenseStatus.NotActivated,

@@ -66,7 +66,7 @@ public sealed class BackendTests : IDisposable
         var result = await license.ActivateAsync("user@example.com", "AAAA-BBBB-CCCC");
         Assert.False(result.Succeeded);
         Assert.Equal("The DraleNor license is invalid.", result.Message);
-        Assert.Equal(LicenseStatus.Invalid, license.Status);
+        Assert.Equal(LicenseStatus.Trial, license.Status);
         Assert.False(license.IsActivated);
         Assert.False(license.HasFeature(FeaturePermission.AIRefinement));
         Assert.False(license.TryGetCredentials(out _));
