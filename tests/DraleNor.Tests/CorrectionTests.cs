@@ -88,40 +88,37 @@ public sealed class CorrectionTests : IDisposable
     [Fact]
     public void ManualFixConvertsTheCurrentOrTheLastWord()
     {
+        void TypeAnew(nint layout, string text)
+        {
+            _desktop.Text = "";
+            _desktop.ActiveLayout = layout;
+            _desktop.Type(text);
+        }
+
         _desktop.Type("high ");
         Assert.Equal("high ", _desktop.Text);
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("اهلا ", _desktop.Text);
 
-        _desktop.Text = "";
-        _desktop.ActiveLayout = Desktop.English;
-        _desktop.Type("hgs");
+        TypeAnew(Desktop.English, "hgs");
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("الس", _desktop.Text);
 
         // A word no longer just before the caret as typed is left alone.
-        _desktop.Text = "";
-        _desktop.ActiveLayout = Desktop.English;
-        _desktop.Type("hello lvpfh");
+        TypeAnew(Desktop.English, "hello lvpfh");
         _desktop.Hotkey(HookEventKind.ManualFix);
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("hello مرحبا", _desktop.Text);
-        _desktop.Text = "";
-        _desktop.ActiveLayout = Desktop.English;
-        _desktop.Type("ebem ");
+        TypeAnew(Desktop.English, "ebem ");
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("ثلاثة ", _desktop.Text);
 
-        _desktop.Text = "";
-        _desktop.ActiveLayout = Desktop.English;
-        _desktop.Type("slhx ");
+        TypeAnew(Desktop.English, "slhx ");
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("سماء ", _desktop.Text);
         _desktop.Hotkey(HookEventKind.Undo);
         Assert.Equal("slhx ", _desktop.Text);
-        _desktop.Text = "";
-        _desktop.ActiveLayout = Desktop.Arabic;
-        _desktop.Type("مشحفخح ");
+        TypeAnew(Desktop.Arabic, "مشحفخح ");
         _desktop.Hotkey(HookEventKind.ManualFix);
         Assert.Equal("laptop ", _desktop.Text);
         _desktop.Hotkey(HookEventKind.Undo);
