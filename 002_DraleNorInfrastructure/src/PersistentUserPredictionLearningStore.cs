@@ -78,7 +78,7 @@ public sealed class PersistentUserPredictionLearningStore : IUserPredictionLearn
 
     public IReadOnlyList<UserPredictionLearningEntry> GetCompletions(string prefix, PredictionLanguage language, int maxResults)
     {
-        var normalized = AnySoftKeyboardLexicon.Normalize(prefix, language).ToLowerInvariant();
+        var normalized = Folded(prefix, language);
         if (normalized.Length == 0 || maxResults <= 0) return [];
         lock (_gate)
             return _words.Where(pair => pair.Key.Language == language &&
@@ -291,18 +291,24 @@ public sealed class PersistentUserPredictionLearningStore : IUserPredictionLearn
             Math.Round(confidence, 3), state.LastUsedUtc, state.IsCustomWord);
     }
 
+    /// <summary>
+    /// The normalized word in lower case (Arabic has none), as words are kept here.
+    /// </summary>
+    private static string Folded(string word, PredictionLanguage language) =>
+        AnySoftKeyboardLexicon.Normalize(word, language).ToLowerInvariant();
+
     private static WordKey Key(string word, PredictionLanguage language) =>
-        new(AnySoftKeyboardLexicon.Normalize(word, language).ToLowerInvariant(), language);
+        new(Folded(word, language), language);
 
     private static CorrectionKey CorrectionOf(string source, string target, PredictionLanguage language) =>
-        new(source.Trim(), AnySoftKeyboardLexicon.Normalize(target, language).ToLowerInvariant(), language);
+        new(source.Trim(), Folded(target, language), language);
 
     /// <summary>
     /// "last" for order 1 and "second-to-last last" for order 2.
     /// </summary>
     private static HashSet<string> Contexts(IReadOnlyList<string> previousWords, PredictionLanguage language)
     {
-        var words = previousWords.Select(word => AnySoftKeyboardLexicon.Normalize(word, language).ToLowerInvariant())
+        var words = previousWords.Select(word => Folded(word, language))
             .Where(word => IsValidWord(word, language)).TakeLast(2).ToArray();
         var contexts = new HashSet<string>(StringComparer.Ordinal);
         if (words.Length > 0) contexts.Add(words[^1]);
