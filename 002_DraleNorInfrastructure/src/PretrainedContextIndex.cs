@@ -119,12 +119,13 @@ internal sealed class PretrainedContextIndex
 
     public PretrainedContextCandidate? FindFollowing(IReadOnlyList<string> previousWords, string candidate)
     {
-        if (FindWordId(AnySoftKeyboardLexicon.Normalize(candidate, _language)) < 0)
+        var normalized = AnySoftKeyboardLexicon.Normalize(candidate, _language);
+        if (FindWordId(normalized) < 0)
             return null;
         // HeaderSize (64) is only reused here as the result limit; a candidate ranked beyond the
         // first 64 is reported as not found.
         return GetFollowing(previousWords, HeaderSize)
-            .FirstOrDefault(item => item.Word.Equals(candidate, _language == PredictionLanguage.Arabic ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(item => item.Word.Equals(normalized, _language == PredictionLanguage.Arabic ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
     }
 
     private void AddGroup(
