@@ -278,9 +278,19 @@ public sealed class RocketAIEngineUpdateService
             throw;
         }
 
-        // The package is validated against the offered version. One that fails is removed, and the
-        // failure is returned with the requested metadata. The current engine stays active.
-        var validation = await _packages.ValidatePackageAsync(temporaryFile, latestVersion, cancellationToken);
+        // The package is validated against the offered version. One that fails, or whose check
+        // throws, is removed, and a failure is returned with the requested metadata. The current
+        // engine stays active.
+        RocketAIEngineValidation validation;
+        try
+        {
+            validation = await _packages.ValidatePackageAsync(temporaryFile, latestVersion, cancellationToken);
+        }
+        catch
+        {
+            File.Delete(temporaryFile);
+            throw;
+        }
         if (!validation.IsValid)
         {
             if (File.Exists(temporaryFile))
