@@ -47,6 +47,12 @@ public sealed class UpdateManager
     /// overlap the application lock.
     /// </summary>
     private readonly SemaphoreSlim _proSyncLock = new(1, 1);
+    /// <summary>
+    /// The two locks above may overlap, so each snapshot change is made under this lock and each
+    /// state file write under the next, and neither component's change is lost.
+    /// </summary>
+    private readonly object _snapshotLock = new();
+    private readonly SemaphoreSlim _persistLock = new(1, 1);
 
     public UpdateSnapshot Snapshot { get; private set; }
     public event EventHandler<UpdateSnapshot>? StateChanged;
@@ -246,13 +252,13 @@ public sealed class UpdateManager
 
     private void SetApplication(UpdateComponentSnapshot value)
     {
-        Snapshot = Snapshot with { Application = value };
+        lock (_snapshotLock) Snapshot = Snapshot with { Application = value };
         StateChanged?.Invoke(this, Snapshot);
     }
 
     private void SetRocketAI(UpdateComponentSnapshot value)
     {
-        Snapshot = Snapshot with { RocketAIEngine = value };
+        lock (_snapshotLock) Snapshot = Snapshot with { RocketAIEngine = value };
         StateChanged?.Invoke(this, Snapshot);
     }
 
@@ -262,9 +268,11 @@ public sealed class UpdateManager
     /// </summary>
     private async Task PersistAsync(CancellationToken cancellationToken)
     {
+        await _persistLock.WaitAsync(cancellationToken);
         try { await JsonFileStore.WriteAsync(_paths.UpdateState, _persisted, cancellationToken); }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
+        finally { _persistLock.Release(); }
     }
 
     private static UpdateStatus PersistedApplicationStatus(UpdateStateDocument state)
