@@ -5,9 +5,6 @@ namespace DraleNor.Infrastructure;
 public sealed class LoggingService(StoragePaths paths, ISettingsService settings, UpdateLogService? updateLog = null) : ILoggingService
 {
     private readonly object _gate = new();
-    private StoragePaths paths = paths;
-    private ISettingsService settings = settings;
-    private UpdateLogService? updateLog = updateLog;
 
     public void Lifecycle(string technicalMessage) => Write("LIFECYCLE", technicalMessage, null, always: true);
     public void Info(string technicalMessage) => Write("INFO", technicalMessage, null);
