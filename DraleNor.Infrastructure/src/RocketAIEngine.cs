@@ -20,7 +20,7 @@ public sealed class RocketAIEnginePackageStore
     /// These four files must appear in every package, whatever its format version.
     /// </summary>
     private static readonly string[] RequiredResources = ["arabic.lex", "arabic.suggestions.gz", "english.lex", "english.suggestions.gz"];
-    private static readonly string[] OptionalContextResources = ["arabic.context", "english.context"];
+    private static readonly string[] OptionalContextResources = [PretrainedContextIndex.ArabicFileName, PretrainedContextIndex.EnglishFileName];
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     public const string ManifestFileName = "rocket-ai-engine.json";
     public const long MaximumPackageBytes = 256L * 1024 * 1024;
@@ -206,8 +206,8 @@ public sealed class RocketAIEnginePackageStore
             }
             // The loaded index is discarded. Any IOException or InvalidDataException it throws is
             // caught below and rejects this directory.
-            if (manifest.Resources.Any(item => item.Path == "arabic.context")) _ = PretrainedContextIndex.LoadOptional(directory, PredictionLanguage.Arabic);
-            if (manifest.Resources.Any(item => item.Path == "english.context")) _ = PretrainedContextIndex.LoadOptional(directory, PredictionLanguage.English);
+            if (manifest.Resources.Any(item => item.Path == PretrainedContextIndex.ArabicFileName)) _ = PretrainedContextIndex.LoadOptional(directory, PredictionLanguage.Arabic);
+            if (manifest.Resources.Any(item => item.Path == PretrainedContextIndex.EnglishFileName)) _ = PretrainedContextIndex.LoadOptional(directory, PredictionLanguage.English);
             descriptor = new RocketAIEngineDescriptor(directory, manifest.EngineVersion, builtIn, manifest);
             return true;
         }
@@ -246,7 +246,7 @@ public sealed class RocketAIEnginePackageStore
         var pretrainedContextResources = manifest.Resources.Where(item => OptionalContextResources.Contains(item.Path, StringComparer.Ordinal)).ToArray();
         // Context indexes are allowed only from format 2 onward.
         if (manifest.PackageFormatVersion == 1 && pretrainedContextResources.Length > 0) return "Package format 1 cannot contain pretrained context indexes.";
-        if (pretrainedContextResources.Any(item => item.FormatVersion != 1 || !string.Equals(item.Kind, "pretrained_context", StringComparison.Ordinal)))
+        if (pretrainedContextResources.Any(item => item.FormatVersion != PretrainedContextIndex.FormatVersion || !string.Equals(item.Kind, "pretrained_context", StringComparison.Ordinal)))
             return "The pretrained context resource metadata is unsupported.";
         // A SHA-256 digest is 32 bytes, which is 64 hex characters. Zero-length resources are
         // rejected.
