@@ -683,7 +683,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
     }
 
-private void NotifyLicenseStateChanged()
+    private void NotifyLicenseStateChanged()
     {
         foreach (string property in new[]
         {

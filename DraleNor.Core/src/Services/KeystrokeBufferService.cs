@@ -127,29 +127,29 @@ public sealed class KeystrokeBufferService
                 }
                 else
                 {
-                int start = TokenStartIndex();
-                // The word ends at the deferred separator; if nothing precedes it, the buffer is
-                // discarded.
-                int deferredCount = _deferredPhysicalSeparatorIndex - start;
-                if (deferredCount <= 0)
-                {
-                    Clear();
-                    return null;
-                }
+                    int start = TokenStartIndex();
+                    // The word ends at the deferred separator; if nothing precedes it, the buffer is
+                    // discarded.
+                    int deferredCount = _deferredPhysicalSeparatorIndex - start;
+                    if (deferredCount <= 0)
+                    {
+                        Clear();
+                        return null;
+                    }
 
-                var deferred = _strokes.Skip(start).Take(deferredCount).ToArray();
-                // The logical text from the deferred separator onwards, plus this key's text,
-                // becomes the completed word's trailing text.
-                var deferredLogicalText = string.Concat(
-                    _logicalText.Skip(_deferredPhysicalSeparatorIndex)) + logicalText;
-                var deferredCompleted = new CompletedWord(
-                    deferred,
-                    keyEvent.VirtualKey,
-                    deferredLogicalText,
-                    deferred[0].SourceLayout);
-                _lastCompleted = deferredCompleted;
-                Clear();
-                return deferredCompleted;
+                    var deferred = _strokes.Skip(start).Take(deferredCount).ToArray();
+                    // The logical text from the deferred separator onwards, plus this key's text,
+                    // becomes the completed word's trailing text.
+                    var deferredLogicalText = string.Concat(
+                        _logicalText.Skip(_deferredPhysicalSeparatorIndex)) + logicalText;
+                    var deferredCompleted = new CompletedWord(
+                        deferred,
+                        keyEvent.VirtualKey,
+                        deferredLogicalText,
+                        deferred[0].SourceLayout);
+                    _lastCompleted = deferredCompleted;
+                    Clear();
+                    return deferredCompleted;
                 }
             }
 
